@@ -13,6 +13,9 @@ namespace Jt705DataParser.Tests
         const string Report = "7E02000053007000000001007D02000000021314008C0157FB6A06CC628900320190005A26121308300030011F31010AD4015AD5020190FE0400003039FC0103FD0901CC000000123456780C06FFFF00100020F90200050B080131323334353605F27E";
 
         // one byte of an escaped message: 7D 01 / 7D 02, or any byte but 7D and 7E
+        // position, altitude, speed, direction and time of Report
+        const string Fix = "0157FB6A06CC628900320190005A261213083000";
+
         const string Byte = "(?:7D0[12]|(?!7[DE])[0-9A-F]{2})";
 
         static Result Parse(string hex)
@@ -45,7 +48,7 @@ namespace Jt705DataParser.Tests
         // a location report of the given alarm and status flags, position and time as in Report, then the extra items
         static LocationData Location(string alarm, string status, string extras = "")
         {
-            return Body(Parse(Frame("0200", alarm + status + "0157FB6A06CC628900320190005A261213083000" + extras)));
+            return Body(Parse(Frame("0200", alarm + status + Fix + extras)));
         }
 
         static string Hex(string text)
@@ -136,7 +139,7 @@ namespace Jt705DataParser.Tests
         [Fact]
         public void Escaping_ReadsBack7DAndEscapesTheReply()
         {
-            Result result = Parse(Frame("0200", "00000000000000000157FB6A06CC628900320190005A26121308300030017D", "7E7D"));
+            Result result = Parse(Frame("0200", "0000000000000000" + Fix + "30017D", "7E7D"));
 
             Assert.Equal(0x7E7D, Body(result).Index);
             Assert.Equal(0x7D, Body(result).GSMSignal);
