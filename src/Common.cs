@@ -129,12 +129,12 @@ namespace Jt705DataParser
 
         public static DateTime GetDataTime(byte[] bytes)
         {
-            return DateTime.ParseExact(Common.ByteToHexStr(bytes), "yyMMddHHmmss", CultureInfo.CurrentCulture);
+            return DateTime.ParseExact(Common.ByteToHexStr(bytes), "yyMMddHHmmss", CultureInfo.InvariantCulture);
         }
 
         public static DateTime GetDataTime(string strdate)
         {
-            return DateTime.ParseExact(strdate, "yyMMddHHmmss", CultureInfo.CurrentCulture);
+            return DateTime.ParseExact(strdate, "yyMMddHHmmss", CultureInfo.InvariantCulture);
         }
 
         public static int getBitValue(long number, int index)

@@ -108,7 +108,7 @@ namespace Jt705DataParser
             }
             int backCoverStatus = Common.getBitValue(statusFlag, 7);
 
-            long awaken = (statusFlag >> 24) & 0xF;//终端唤醒方式(00:间隔唤醒13:短信唤醒 FF:充电唤醒)
+            long awaken = (statusFlag >> 24) & 0xFF;//终端唤醒方式(00:间隔唤醒13:短信唤醒 FF:充电唤醒)
 
             int alarm = parseAlarm(alarmFlag);
             
@@ -121,7 +121,7 @@ namespace Jt705DataParser
             location.Direction = direction;
             location.Altitude = altitude;
             location.LockStatus = LockStatus;
-            location.LockRope = signalLockStatus;
+            location.LockRope = signalLockRopeStatus;
             location.Alarm = alarm;
             location.BackCover = backCoverStatus;
             location.Awaken = (int)awaken;
@@ -188,21 +188,21 @@ namespace Jt705DataParser
                         //密码操作
                         else if (optType == 6 || optType == 7 || optType == 8 || optType == 16 || optType == 17 || optType == 24 || optType == 25 || optType == 32 || optType == 40 || optType == 41)
                         {
-                            byte[] passwordBytes = singleBytes.Skip(0).Take(6).ToArray();
+                            byte[] passwordBytes = singleBytes.Skip(1).Take(6).ToArray();
                             string password = Common.ByteToASCII(passwordBytes);
                             lockEvent.Password = password; 
                             lockEvent.UnLockStatus = 0;
                         }
-                        else if (optType == 34 && singleBytes.Length >= 4) //开锁成功
+                        else if (optType == 34 && singleBytes.Length >= 5) //开锁成功
                         {
-                            uint uintID = Common.SwapUInt32(BitConverter.ToUInt32(singleBytes, 0));
+                            uint uintID = Common.SwapUInt32(BitConverter.ToUInt32(singleBytes, 1));
                             if (uintID != 0)
                             {
                                 lockEvent.CardNo = uintID.ToString().PadLeft(10, '0');
                             }
-                            if (singleBytes.Length > 4)
+                            if (singleBytes.Length > 5)
                             {
-                                int unLockStatus = singleBytes[4];
+                                int unLockStatus = singleBytes[5];
                                 if (unLockStatus == 255)
                                 {
                                     lockEvent.UnLockStatus = 0;
@@ -218,9 +218,9 @@ namespace Jt705DataParser
                             }
                         }
                         //关锁成功
-                        else if ((optType == 35 || optType == 42 || optType == 43) && singleBytes.Length >= 4)
+                        else if ((optType == 35 || optType == 42 || optType == 43) && singleBytes.Length >= 5)
                         {
-                            uint uintID = Common.SwapUInt32(BitConverter.ToUInt32(singleBytes, 0));
+                            uint uintID = Common.SwapUInt32(BitConverter.ToUInt32(singleBytes, 1));
                             if (uintID != 0)
                             {
                                 lockEvent.CardNo = uintID.ToString().PadLeft(10, '0');

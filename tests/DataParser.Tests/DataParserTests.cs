@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -73,8 +74,8 @@ namespace Jt705DataParser.Tests
                 new[] { d.LocationType, d.Speed, d.Direction, d.Altitude, d.GSMSignal, d.GpsSignal, d.Battery });
             Assert.Equal(4.0, d.Voltage, 6);
             Assert.Equal(12345, d.Mileage);
-            Assert.Equal(new[] { 1, 1, 5, 3, 460, 0, 22136, 1 },
-                new[] { d.LockStatus, d.BackCover, d.ProtocolVersion, d.FenceId, d.MCC, d.MNC, d.LAC, d.Alarm });
+            Assert.Equal(new[] { 1, 0, 1, 19, 5, 3, 460, 0, 22136, 1 },
+                new[] { d.LockStatus, d.LockRope, d.BackCover, d.Awaken, d.ProtocolVersion, d.FenceId, d.MCC, d.MNC, d.LAC, d.Alarm });
             Assert.Equal(4660, d.CELLID);
             Assert.Equal("x:-1;y:16;z:32", d.Posture);
             Assert.Equal(1, d.LockEvent.Type);
@@ -82,6 +83,18 @@ namespace Jt705DataParser.Tests
             Assert.Equal(1, d.LockEvent.UnLockStatus);
             Assert.Equal(5, d.LockEvent.FenceId);
             AssertReply(result.ReplyMsg, "007D02");
+
+            // the device's time is read the same on a host whose culture has another calendar
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(d.GpsTime, Body(Parse(Report)).GpsTime);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -147,13 +160,13 @@ namespace Jt705DataParser.Tests
         }
 
         [Theory]
-        [InlineData("00070082", "00140044", 1, 1, -1, 1, 1)]
-        [InlineData("00070080", "0020004A", 2, 1, 1, -1, 1)]
-        [InlineData("00070000", "00000040", 3, 2, 1, 1, 0)]
-        [InlineData("00060000", "00000000", 4, 0, 1, 1, 0)]
-        [InlineData("00040000", "00000000", 5, 0, 1, 1, 0)]
-        [InlineData("00000000", "00000000", -1, 0, 1, 1, 0)]
-        public void StatusAndAlarmBits(string alarm, string status, int expectedAlarm, int locationType, int latSign, int lngSign, int lockStatus)
+        [InlineData("00070082", "00140044", 1, 1, -1, 1, 1, 0)]
+        [InlineData("00070080", "0020004A", 2, 1, 1, -1, 1, 1)]
+        [InlineData("00070000", "00000040", 3, 2, 1, 1, 0, 0)]
+        [InlineData("00060000", "00000000", 4, 0, 1, 1, 0, 0)]
+        [InlineData("00040000", "00000000", 5, 0, 1, 1, 0, 0)]
+        [InlineData("00000000", "00000000", -1, 0, 1, 1, 0, 0)]
+        public void StatusAndAlarmBits(string alarm, string status, int expectedAlarm, int locationType, int latSign, int lngSign, int lockStatus, int lockRope)
         {
             LocationData d = Location(alarm, status);
 
@@ -162,17 +175,21 @@ namespace Jt705DataParser.Tests
             Assert.Equal(latSign * 22.54321, d.Latitude, 6);
             Assert.Equal(lngSign * 114.057865, d.Longitude, 6);
             Assert.Equal(lockStatus, d.LockStatus);
+            Assert.Equal(lockRope, d.LockRope);
         }
 
         [Theory]
-        [InlineData("0B0801313233343536FF", "123456", 0, -1)]
-        [InlineData("0B081F31323334353696", "123456", 1, -1)]
-        [InlineData("0B052200000107", null, 1, 7)]
-        public void LockEvent_ParkByte(string item, string password, int unLockStatus, int fenceId)
+        [InlineData("0B0801313233343536FF", "123456", null, 0, -1)]
+        [InlineData("0B081F31323334353696", "123456", null, 1, -1)]
+        [InlineData("0B0706313233343536", "123456", null, 0, -1)]
+        [InlineData("0B06220000000107", null, "0000000001", 1, 7)]
+        [InlineData("0B052300000001", null, "0000000001", 0, -1)]
+        public void LockEvent_FieldsAfterTheType(string item, string password, string cardNo, int unLockStatus, int fenceId)
         {
             LockEvent e = Location("00000000", "00000000", item).LockEvent;
 
             Assert.Equal(password, e.Password);
+            Assert.Equal(cardNo, e.CardNo);
             Assert.Equal(unLockStatus, e.UnLockStatus);
             Assert.Equal(fenceId, e.FenceId);
         }
