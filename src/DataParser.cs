@@ -26,13 +26,11 @@ namespace Jt705DataParser
             byte[] sByte = null;
             if (endbytes != null && endbytes.Length > 0)
             {
-                sByte = new byte[endbytes.Length + bytes.Length];
                 sByte = Common.CombineBytes(endbytes, bytes);
                 endbytes = null;
             }
             else
             {
-                sByte = new byte[bytes.Length];
                 sByte = bytes;
             }
             int startLength = 0;
@@ -42,14 +40,12 @@ namespace Jt705DataParser
                 if (item == 0x7e)
                 {
                     //报告
-                    bodybyte = new byte[sByte.Length - startLength];
                     bodybyte = sByte.Skip(startLength).Take(sByte.Length - startLength).ToArray();
                     return parserLocation(bodybyte);
                 }
                 else if (item == 0x28)
                 {
                     //报文命令
-                    bodybyte = new byte[sByte.Length - startLength];
                     bodybyte = sByte.Skip(startLength).Take(sByte.Length - startLength).ToArray();
                     return parserCommand(bodybyte);
                 }
@@ -120,11 +116,10 @@ namespace Jt705DataParser
                 {
                     endbytes = bytes.Skip(cmdlen).Take(bytes.Length - cmdlen).ToArray();
                 }
-                cmdBytes = bytes.Skip(0).Take(cmdlen).ToArray();
+                cmdBytes = bytes.Take(cmdlen).ToArray();
             }
             else
             {
-                endbytes = new byte[bytes.Length];
                 endbytes = bytes;
             }
             if (cmdBytes != null && cmdBytes.Length > 0)
