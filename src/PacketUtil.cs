@@ -14,14 +14,14 @@ namespace Jt705DataParser
         public static byte[] decodePacket(byte[] bytes)
         {
             //计算校验
-            byte[] fileBytes = bytes.Skip(1).Take(bytes.Length - 1).ToArray();
-            int protocolStart = Common.BytesIndexOf(fileBytes, 0x7e);
+            byte[] bytesAfterFlag = bytes.Skip(1).Take(bytes.Length - 1).ToArray();
+            int protocolEnd = Common.BytesIndexOf(bytesAfterFlag, 0x7e);
 
-            if (protocolStart <= 0)
+            if (protocolEnd <= 0)
             {
                 return null;
             }
-            return unescape(bytes, protocolStart).ToArray();
+            return unescape(bytes, protocolEnd).ToArray();
         }
 
 
@@ -73,10 +73,10 @@ namespace Jt705DataParser
 
             uint alarmFlag = Common.SwapUInt32(BitConverter.ToUInt32(msgBodyBuf, 0));
             uint statusFlag = Common.SwapUInt32(BitConverter.ToUInt32(msgBodyBuf, 4));
-            double lat = (double)Common.SwapUInt32(BitConverter.ToUInt32(msgBodyBuf, 8)) * (1.0E-006);
-            double lng = (double)Common.SwapUInt32(BitConverter.ToUInt32(msgBodyBuf, 12)) * (1.0E-006);
+            double lat = Common.SwapUInt32(BitConverter.ToUInt32(msgBodyBuf, 8)) * 1.0E-6;
+            double lng = Common.SwapUInt32(BitConverter.ToUInt32(msgBodyBuf, 12)) * 1.0E-6;
             int altitude = Common.SwapUInt16(BitConverter.ToUInt16(msgBodyBuf, 16));
-            double speed = (double)Common.SwapUInt16(BitConverter.ToUInt16(msgBodyBuf, 18)) * (0.1);
+            double speed = Common.SwapUInt16(BitConverter.ToUInt16(msgBodyBuf, 18)) * 0.1;
             int direction = Common.SwapUInt16(BitConverter.ToUInt16(msgBodyBuf, 20));
             DateTime time = Common.GetDataTime(msgBodyBuf.Skip(22).Take(6).ToArray());
             //解析坐标
@@ -290,8 +290,8 @@ namespace Jt705DataParser
                         location.MCC = MCC;
                         int MNC = singleBytes[2];
                         location.MNC = MNC;
-                        long cunitID = Common.SwapUInt32(BitConverter.ToUInt32(singleBytes, 3));
-                        location.CELLID = cunitID;
+                        long cellId = Common.SwapUInt32(BitConverter.ToUInt32(singleBytes, 3));
+                        location.CELLID = cellId;
                         //LAC 区域码.页面中查看为16进制
                         int LAC = Common.SwapUInt16(BitConverter.ToUInt16(singleBytes, 7));
                         location.LAC = LAC;
