@@ -169,11 +169,11 @@ namespace Jt705DataParser
 
         public static byte[] ShortToBytes(short number)
         {
-            byte low = (byte)(number >> 8);
-            byte high = (byte)(number & 0xFF);
+            byte high = (byte)(number >> 8);
+            byte low = (byte)(number & 0xFF);
             byte[] bb = new byte[2];
-            bb[0] = high;
-            bb[1] = low; 
+            bb[0] = low;
+            bb[1] = high; 
             return bb.Reverse().ToArray();
         }
 
