@@ -13,10 +13,10 @@ namespace Jt705DataParser.Tests
     {
         const string Report = "7E02000053007000000001007D02000000021314008C0157FB6A06CC628900320190005A26121308300030011F31010AD4015AD5020190FE0400003039FC0103FD0901CC000000123456780C06FFFF00100020F90200050B080131323334353605F27E";
 
-        // one byte of an escaped message: 7D 01 / 7D 02, or any byte but 7D and 7E
         // position, altitude, speed, direction and time of Report
         const string Fix = "0157FB6A06CC628900320190005A261213083000";
 
+        // one byte of an escaped message: 7D 01 / 7D 02, or any byte but 7D and 7E
         const string Byte = "(?:7D0[12]|(?!7[DE])[0-9A-F]{2})";
 
         static Result Parse(string hex)
